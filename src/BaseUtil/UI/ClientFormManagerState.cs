@@ -1,0 +1,11 @@
+namespace Cytanor.Com.BaseUtil.UI
+{
+    public enum ClientFormManagerState
+    {
+        Init,
+        Started,
+        Logined,
+        Logouted,
+        Quit,
+    }
+}
