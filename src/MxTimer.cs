@@ -31,8 +31,6 @@ namespace Cytanor.Com
 
         private void TimerEvent(object obj)
         {
-            this.stateObject = obj;
-            
             if (!this.isStart) return;
 
             if (this.lifeSpan == -1) //cdt == 'forever' or 'once'

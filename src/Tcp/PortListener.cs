@@ -173,6 +173,7 @@ namespace Cytanor.Com.Tcp
                 while (cts.IsCancellationRequested == false && socket != null && socket.Connected)
                 {
                     int byteRead = await stream.ReadAsync(buffer, 0, buffer.Length, cts).ConfigureAwait(false);
+                    if (byteRead == 0) break;
                     timer.Start();
                     if (byteRead != 0 && OnClientSendData != null && socket != null)
                     {
@@ -215,7 +216,7 @@ namespace Cytanor.Com.Tcp
 
             var writeBuffer = clientBuffer.buffer;
             var convert = new PacketNew(writeBuffer);
-            if (convert.size <= writeBuffer.Count())
+            if (convert.size <= clientBuffer.ms.Length)
             {
                 Log.Print("packet size: {0}", convert.size);
                 Array.Resize(ref writeBuffer, (int)convert.size);
@@ -226,7 +227,7 @@ namespace Cytanor.Com.Tcp
 
         public void DisconnectClient(TcpClient socket, C.CLIENT_DISCONNECT_FLAG flag)
         {
-            if (socket == null) return;
+            if (socket == null || socket.Client == null || !socket.Client.Connected) return;
             IPAddress addr = AddressConverter.GetIPAddress(socket);
             if (OnClientDisconnected != null)
             {

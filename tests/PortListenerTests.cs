@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Cytanor.Com.Packet;
+using Cytanor.Com.Tcp;
+using Xunit;
+
+namespace Cytanor.Com.Tests
+{
+    /// <summary>
+    /// A PortListener on a free loopback port, with what it reports kept in queues.
+    /// </summary>
+    public sealed class Server : IDisposable
+    {
+        public readonly BlockingCollection<IPAddress> connects = new BlockingCollection<IPAddress>();
+        public readonly BlockingCollection<C.CLIENT_DISCONNECT_FLAG> disconnects = new BlockingCollection<C.CLIENT_DISCONNECT_FLAG>();
+        public readonly BlockingCollection<Tuple<TcpClient, byte[]>> packets = new BlockingCollection<Tuple<TcpClient, byte[]>>();
+        public readonly PortListener listener;
+        public readonly int port;
+
+        public Server(int idleCheckingPeriod = 20000)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            listener = new PortListener(port,
+                (s, e) => connects.Add(e.address),
+                (s, e) => disconnects.Add(e.flag),
+                (s, e) => packets.Add(Tuple.Create((TcpClient)s, e.buffer)));
+            listener.idleCheckingPeriod = idleCheckingPeriod;
+            // Started off xunit's synchronization context, which would wait for the accept loop
+            // (an async void method) to end before it ends the test.
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            listener.Start();
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+
+        public TcpClient Connect()
+        {
+            var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, port);
+            Assert.True(connects.TryTake(out _, 5000), "no connect reported");
+            return client;
+        }
+
+        public void Dispose()
+        {
+            listener.Dispose();
+        }
+    }
+
+    public class PortListenerTests
+    {
+        [Fact]
+        public void IdleClientIsDisconnectedOnceAndTheServerGoesOn()
+        {
+            using (var server = new Server(idleCheckingPeriod: 500))
+            using (var client = server.Connect())
+            {
+                Assert.True(server.disconnects.TryTake(out var flag, 5000), "no idle disconnect");
+                Assert.Equal(C.CLIENT_DISCONNECT_FLAG.idleSocket, flag);
+                Assert.False(server.disconnects.TryTake(out _, 1500), "disconnect reported twice");
+
+                using (var second = server.Connect())
+                {
+                    Assert.Equal(0, second.GetStream().Read(new byte[1], 0, 1));
+                }
+            }
+        }
+
+        [Fact]
+        public void ClientClosingItsEndIsReported()
+        {
+            using (var server = new Server())
+            {
+                server.Connect().Close();
+                Assert.True(server.disconnects.TryTake(out var flag, 5000), "no disconnect");
+                Assert.Equal(C.CLIENT_DISCONNECT_FLAG.serverClosed, flag);
+                Assert.False(server.disconnects.TryTake(out _, 500), "disconnect reported twice");
+            }
+        }
+
+        [Fact]
+        public void PacketSplitAfterItsHeaderArrivesWhole()
+        {
+            using (var server = new Server())
+            using (var client = server.Connect())
+            {
+                var login = new PK_CLIENT_LOGIN { name = "alice", sig = new byte[16], ver = 7 };
+                var bytes = login.ToBytes();
+                var stream = client.GetStream();
+                stream.Write(bytes, 0, PacketNew.headerSize);
+                Thread.Sleep(500);
+                stream.Write(bytes, PacketNew.headerSize, (int)login.size - PacketNew.headerSize);
+
+                Assert.True(server.packets.TryTake(out var packet, 5000), "no packet");
+                Assert.Equal((int)login.size, packet.Item2.Length);
+                var read = new PK_CLIENT_LOGIN(packet.Item2);
+                Assert.Equal("alice", read.name);
+                Assert.Equal(7u, read.ver);
+                Assert.False(server.packets.TryTake(out _, 200));
+            }
+        }
+    }
+}
