@@ -150,6 +150,7 @@ namespace Cytanor.Com.BaseUtil
 		public virtual void OnConnect()
 		{
 			reconnectCount = 0;
+			m_keepAliveTimer.Start();
 			Log.Print("Server connected.");
 		}
 

@@ -227,6 +227,7 @@ namespace Cytanor.Com.BaseUtil.UI
 
         public virtual void OnConnect()
         {
+            m_keepAliveTimer.Start();
             Log.Print("Server connected.");
         }
 
@@ -380,9 +381,8 @@ namespace Cytanor.Com.BaseUtil.UI
             }
             else
             {
-                // Unlike the Action overload, this path uses Invoke rather than running the
-                // delegate directly.
-                this.Invoke(method, args);
+                // As in the Action overload, a disposed form runs the delegate directly.
+                method.DynamicInvoke(args);
             }
         }
         #endregion
