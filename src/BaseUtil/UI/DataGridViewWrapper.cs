@@ -272,7 +272,7 @@ namespace Cytanor.Com.BaseUtil.UI
 					}
 					foreach (var rowIndex in rowIndexList)
 					{
-						var values = this[rowIndex].data;
+						var values = ((DataRowView)gv.Rows[rowIndex].DataBoundItem).Row.ItemArray;
 						retList.Add(values);
 					}
 				}
@@ -501,7 +501,7 @@ namespace Cytanor.Com.BaseUtil.UI
 			DataRow dr = dt.Rows.Find(key);
 			if (dr == null)
 			{
-				throw new Exception(string.Format("{0} {1} is not found.", dt.Columns[0].ColumnName, values[0]));
+				throw new Exception(GetKeyNotFoundExceptionString(key));
 			}
 			else
 			{
@@ -521,7 +521,7 @@ namespace Cytanor.Com.BaseUtil.UI
 			DataRow dr = dt.Rows.Find(keys);
 			if (dr == null)
 			{
-				throw new Exception(string.Format("{0} {1} is not found.", dt.Columns[0].ColumnName, values[0]));
+				throw new Exception(GetKeyNotFoundExceptionString(keys));
 			}
 			else
 			{
@@ -536,7 +536,7 @@ namespace Cytanor.Com.BaseUtil.UI
 
 		/// <summary>
 		/// 设置主键（指定某些列作为主键）
-		/// 下标从0，小于0或大于列数都认为是不存在的列
+		/// 下标从0，小于0或不小于列数都认为是不存在的列
 		/// 
 		/// 传null将重置主键
 		/// </summary>
@@ -556,7 +556,7 @@ namespace Cytanor.Com.BaseUtil.UI
 			// Indexes outside the range are left out of the table key but stay in pkArray.
 			foreach (var colIndex in colIndexArray)
 			{
-				if (colIndex >= 0 && colIndex <= gv.ColumnCount)
+				if (colIndex >= 0 && colIndex < dt.Columns.Count)
 				{
 					pkList.Add(dt.Columns[colIndex]);
 				}
@@ -763,6 +763,8 @@ namespace Cytanor.Com.BaseUtil.UI
 			retStrList.Add(GetSearchString(0, strList));
 			// Column 0 is matched against strList, and values start at column 1.
 			retStrList.Add(GetSearchString(1, values));
+			// An empty part, where every value is skipped, is left out, as AppendSearchString does.
+			retStrList.RemoveAll(string.IsNullOrEmpty);
 			SearchByFilterString(string.Join(" AND ", retStrList));
 		}
 
