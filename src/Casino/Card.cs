@@ -222,9 +222,9 @@ namespace Cytanor.Com.Casino
         public void Reset()
         {
             this.Clear();
-            // The Card objects from the template are added, not copies, so every Deck and Shoe
-            // starts with references to the same 52 objects.
-            this.AddRange(m_wholeDeck);
+            // Each Deck gets copies of the template's cards, so Shuffle, which swaps ids on the
+            // cards, changes no other Deck or Shoe.
+            this.AddRange(m_wholeDeck.Select(card => new Card(card.id)));
         }
 
         public void Shuffle(int numberOfTimes = 100)

@@ -12,7 +12,7 @@ namespace Cytanor.Com.Concurrent
         public TS_OBJ( T in_obj, bool recursive = true )
         {
             // With recursion on, one thread can nest several handles on the same object, each
-            // re-entering the read lock.
+            // re-entering the lock.
             LockRecursionPolicy lrp = recursive ? LockRecursionPolicy.SupportsRecursion : LockRecursionPolicy.NoRecursion;
             rw_lock = new ReaderWriterLockSlim( lrp );
             this.obj = in_obj;
@@ -65,9 +65,10 @@ namespace Cytanor.Com.Concurrent
 		public S_LOCK( TS_OBJ<T> in_lock )
 		{
 			m_tsObj = in_lock;
-			// The read lock lasts from here until Dispose, and must be released on the thread that
-			// took it.
-			m_tsObj.rw_lock.EnterReadLock();
+			// The upgradeable read lock lasts from here until Dispose, and must be released on the
+			// thread that took it. Unlike a plain read lock, it lets the obj setter take the write
+			// lock.
+			m_tsObj.rw_lock.EnterUpgradeableReadLock();
 		}
 
 		~S_LOCK()
@@ -83,11 +84,11 @@ namespace Cytanor.Com.Concurrent
 
 		protected virtual void Dispose(bool disposing)
 		{
-			// IsReadLockHeld is per thread, so this guard makes a second Dispose a no-op instead
-			// of throwing on an unheld read lock.
-			if (m_tsObj != null && m_tsObj.rw_lock.IsReadLockHeld)
+			// IsUpgradeableReadLockHeld is per thread, so this guard makes a second Dispose a no-op
+			// instead of throwing on an unheld lock.
+			if (m_tsObj != null && m_tsObj.rw_lock.IsUpgradeableReadLockHeld)
 			{
-				m_tsObj.rw_lock.ExitReadLock();
+				m_tsObj.rw_lock.ExitUpgradeableReadLock();
 			}
 		}
 	}
