@@ -1,3 +1,6 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
 using Cytanor.Com.Concurrent;
 using Xunit;
 
@@ -5,6 +8,39 @@ namespace Cytanor.Com.Tests
 {
     public class ConcurrentTests
     {
+        static bool WriterGetsIn(ReaderWriterLockSlim rwLock)
+        {
+            bool got = false;
+            var writer = new Thread(() =>
+            {
+                got = rwLock.TryEnterWriteLock(0);
+                if (got) rwLock.ExitWriteLock();
+            });
+            writer.Start();
+            writer.Join();
+            return got;
+        }
+
+        [Fact]
+        public void EnumeratesUnderTheReadLock()
+        {
+            using (var ts = new TS_OBJ<List<int>>(new List<int> { 1, 2, 3 }))
+            {
+                var seen = new List<int>();
+                var enumerator = new TSEnumerator(ts.obj, ref ts.rw_lock);
+                while (enumerator.MoveNext())
+                {
+                    seen.Add((int)((IEnumerator)enumerator).Current);
+                    Assert.False(WriterGetsIn(ts.rw_lock), "a writer got in during enumeration");
+                }
+                enumerator.Dispose();
+                Assert.Equal(ts.obj, seen);
+
+                Assert.True(WriterGetsIn(ts.rw_lock));
+                using (var l = new S_LOCK<List<int>>(ts)) Assert.Equal(3, l.obj.Count);
+            }
+        }
+
         [Fact]
         public void HandleSetsTheSharedObject()
         {

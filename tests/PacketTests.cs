@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -46,17 +47,32 @@ namespace Cytanor.Com.Tests
         }
 
         [Fact]
-        public void LoginPacketRoundTrips()
+        public void ProtocolPacketsRoundTrip()
         {
             var login = new PK_CLIENT_LOGIN { name = "alice", sig = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray(), ver = 7, seq = 3 };
             var read = new PK_CLIENT_LOGIN(login.ToBytes());
-
-            Assert.Equal(PK_CLIENT_LOGIN.CMD, read.cmd);
-            Assert.Equal((uint)(PacketNew.headerSize + 30 + 16 + 4), read.size);
-            Assert.Equal(3u, read.seq);
-            Assert.Equal("alice", read.name);
+            Assert.Equal((PK_CLIENT_LOGIN.CMD, (uint)(PacketNew.headerSize + 30 + 16 + 4), 3u), (read.cmd, read.size, read.seq));
+            Assert.Equal(("alice", 7u), (read.name, read.ver));
             Assert.Equal(login.sig, read.sig);
-            Assert.Equal(7u, read.ver);
+
+            var keepAlive = new PK_KEEPALIVE();
+            Assert.Equal((PK_KEEPALIVE.CMD, (uint)PacketNew.headerSize), (new PK_KEEPALIVE(keepAlive.ToBytes()).cmd, keepAlive.size));
+
+            var token = new UID_TOKEN(BitConverter.GetBytes(5L).Concat(BitConverter.GetBytes(-6L)).ToArray());
+            var time = new DateTime(2026, 12, 14, 10, 0, 0);
+            var loginR = new PK_CLIENT_LOGIN_R(new PK_CLIENT_LOGIN_R { code = 1, token = token, svr_time = time, user_flag = 4, productid = "baccarat", username = "alice" }.ToBytes());
+            Assert.Equal((1u, 5L, -6L, time, 4u, "baccarat", "alice"), (loginR.code, loginR.token.val[0], loginR.token.val[1], loginR.svr_time, loginR.user_flag, loginR.productid, loginR.username));
+
+            var info = new PK_CLIENT_INFO(new PK_CLIENT_INFO { reserved = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, account = 1234.5, nickname = "ally", gender = 1, gameConfig = -1 }.ToBytes());
+            Assert.Equal((8, 1234.5, "ally", (byte)1, -1), (info.reserved.Length, info.account, info.nickname, info.gender, info.gameConfig));
+
+            Assert.Equal(5L, new PK_CLIENT_DISCONN(new PK_CLIENT_DISCONN { token = token }.ToBytes()).token.val[0]);
+
+            var result = new PK_CLIENT_RESULT(new PK_CLIENT_RESULT { cmdRequest = PK_CLIENT_LOGIN.CMD, code = C.ERR.fail }.ToBytes());
+            Assert.Equal((PK_CLIENT_RESULT.CMD, PK_CLIENT_LOGIN.CMD, C.ERR.fail), (result.cmd, result.cmdRequest, result.code));
+
+            var kick = new PK_NOTIFY_KICKOUT(new PK_NOTIFY_KICKOUT { reason = PK_NOTIFY_KICKOUT.Reason.Inactive }.ToBytes());
+            Assert.Equal((PK_NOTIFY_KICKOUT.CMD, PK_NOTIFY_KICKOUT.Reason.Inactive), (kick.cmd, kick.reason));
         }
     }
 }

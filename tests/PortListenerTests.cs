@@ -43,7 +43,8 @@ namespace Cytanor.Com.Tests
         {
             var client = new TcpClient();
             client.Connect(IPAddress.Loopback, port);
-            Assert.True(connects.TryTake(out _, 5000), "no connect reported");
+            Assert.True(connects.TryTake(out var address, 5000), "no connect reported");
+            Assert.Equal(IPAddress.Loopback, address);
             return client;
         }
 
