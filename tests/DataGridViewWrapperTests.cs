@@ -41,8 +41,65 @@ namespace Cytanor.Com.Tests
         }
     }
 
+    [Collection("windows")]
     public class DataGridViewWrapperTests
     {
+        [Fact]
+        public void KeepsAKeyedTableInTheGrid()
+        {
+            using (var grid = new FruitGrid())
+            {
+                var w = grid.wrapper;
+                Assert.Equal("id:2  is already existed.", Assert.Throws<Exception>(() => w.Add(2, "kiwi")).Message);
+                w.Set(2, "blueberry");
+                w.AddOrUpdate(3, "cranberry");
+                w.AddOrUpdate(4, "date");
+                w.Remove(1);
+                w.Remove(9);
+                Assert.Equal(("blueberry", "cranberry", 4), (w.Get(2, "name"), w.Get(3, 1), w.Get(new object[] { 4 }, "id")));
+                Assert.Equal("id:1  is not found.", Assert.Throws<Exception>(() => w.Get(1, 0)).Message);
+                Assert.True(w.Contains(new object[] { 4 }));
+                Assert.Equal(new[] { "2 blueberry", "3 cranberry", "4 date" }, ((IEnumerable<MxDataRow>)w).Select(r => r["id"] + " " + r[1]));
+                Assert.Equal(1, w["name"]);
+
+                w.Search(new object[] { null, "berry" });
+                Assert.Equal(new[] { 2, 3 }, w.dt.DefaultView.Cast<DataRowView>().Select(r => (int)r["id"]));
+                w.AppendSearchString(w.GetSearchString(0, 3));
+                w.AppendSearchString("");
+                Assert.Equal("name like '%berry%' AND id = 3", w.dt.DefaultView.RowFilter);
+                Application.DoEvents();
+                Assert.Equal(new[] { 3 }, ((IEnumerable<DataGridViewRow>)w).Select(r => (int)r.Cells[0].Value));
+                w.Search("");
+                Application.DoEvents();
+
+                grid.gv.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+                grid.gv.ClearSelection();
+                grid.gv.Rows[0].Selected = true;
+                grid.gv.Rows[2].Selected = true;
+                Assert.Equal(2, w.selectionCount);
+                Assert.Equal(new[] { 2, 4 }, w.selectedKeys.Select(k => (int)k[0]).OrderBy(k => k));
+                w.RemoveSelectedRows();
+                Assert.Equal(new[] { 3 }, ((IEnumerable<MxDataRow>)w).Select(r => (int)r[0]));
+                var views = new DateRowViewEnumerator(grid.gv);
+                Assert.True(views.MoveNext());
+                Assert.Equal(3, views.Current["id"]);
+                Assert.False(views.MoveNext());
+
+                w.isAutoFillWidth = false;
+                w.UpdateColumns();
+                Assert.InRange(grid.gv.Columns[0].Width * 4, grid.gv.Width - 4, grid.gv.Width);
+
+                w.PauseUIUpdate(100);
+                Assert.Null(grid.gv.DataSource);
+                Assert.True(Windows.PumpUntil(() => grid.gv.DataSource == w.dt), "the paused grid never came back");
+
+                for (int i = 10; i < 60; i++) w.Add(i, "row " + i);
+                Application.DoEvents();
+                w.ScrollDownToBottom();
+                Assert.True(grid.gv.FirstDisplayedScrollingRowIndex > 0);
+            }
+        }
+
         [Fact]
         public void CellSelectionAfterASearchReadsTheShownRow()
         {
