@@ -82,12 +82,7 @@ namespace Cytanor.Com.Tests
         public void ConnectThatNeverCompletesIsReportedAsATimeout()
         {
             TestSettings.Use();
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var endPoint = (IPEndPoint)probe.LocalEndpoint;
-            probe.Stop();
-
-            using (var socket = new ClientSocket(endPoint, 1024, 300))
+            using (var socket = new ClientSocket(new IPEndPoint(IPAddress.Loopback, Server.FreePort()), 1024, 300))
             {
                 var failed = new ManualResetEventSlim();
                 socket.onFailConnect = () => failed.Set();

@@ -106,12 +106,7 @@ namespace Cytanor.Com.Tests
         [Fact]
         public void ReconnectsUpToMaxReconnectCountThenFails()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            using (var client = new TableClient(port, 2))
+            using (var client = new TableClient(Server.FreePort(), 2))
             {
                 client.BeginConnect();
                 Assert.True(client.failed.Wait(10000), "no OnFailConnect");

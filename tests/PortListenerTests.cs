@@ -22,10 +22,7 @@ namespace Cytanor.Com.Tests
 
         public Server(int idleCheckingPeriod = 20000)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            port = FreePort();
             listener = new PortListener(port,
                 (s, e) => connects.Add(e.address),
                 (s, e) => disconnects.Add(e.flag),
@@ -37,6 +34,18 @@ namespace Cytanor.Com.Tests
             SynchronizationContext.SetSynchronizationContext(null);
             listener.Start();
             SynchronizationContext.SetSynchronizationContext(context);
+        }
+
+        /// <summary>
+        /// A loopback port that the OS picked and that nothing listens on now.
+        /// </summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int free = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return free;
         }
 
         public TcpClient Connect()
