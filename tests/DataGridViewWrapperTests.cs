@@ -122,6 +122,21 @@ namespace Cytanor.Com.Tests
         }
 
         [Fact]
+        public void RowViewsOfASearchedGridEndWithItsShownRows()
+        {
+            using (var grid = new FruitGrid())
+            {
+                grid.wrapper.Search(new object[] { null, "cherry" });
+                Application.DoEvents();
+
+                var views = new DateRowViewEnumerator(grid.gv);
+                Assert.True(views.MoveNext());
+                Assert.Same(grid.wrapper.dt.DefaultView[0], views.Current);
+                Assert.False(views.MoveNext());
+            }
+        }
+
+        [Fact]
         public void KeyIndexPastTheLastColumnIsLeftOut()
         {
             using (var grid = new FruitGrid())

@@ -62,9 +62,8 @@ namespace Cytanor.Com.BaseUtil.UI
 		public void Reset()
 		{
 			m_index = -1;
-			// The end is taken from the table's row count at Reset, while rows are read from the
-			// grid.
-			m_maxIndex = ((DataTable)m_gv.DataSource).Rows.Count;
+			// The end is taken at Reset from the rows that the grid shows of its table.
+			m_maxIndex = ((DataTable)m_gv.DataSource).DefaultView.Count;
 		}
 	}
 
