@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -20,13 +21,19 @@ namespace Cytanor.Com.Tests
             public readonly TextBox bet = new TextBox();
             public readonly TabControl tabs = new TabControl();
             public readonly TabPage history = new TabPage("history");
+            public readonly ConcurrentDictionary<uint, bool> invokeRequired = new ConcurrentDictionary<uint, bool>();
 
             public TableForm()
             {
                 tabs.TabPages.Add(new TabPage("table"));
                 tabs.TabPages.Add(history);
                 Controls.AddRange(new Control[] { status, deal, bet, tabs });
-                AddHandler(PK_NOTIFY_KICKOUT.CMD, bytes => SetText(status, new PK_NOTIFY_KICKOUT(bytes).reason.ToString()));
+                AddHandler(PK_NOTIFY_KICKOUT.CMD, bytes =>
+                {
+                    invokeRequired[PK_NOTIFY_KICKOUT.CMD] = InvokeRequired;
+                    SetText(status, new PK_NOTIFY_KICKOUT(bytes).reason.ToString());
+                });
+                AddHandler(PK_CLIENT_RESULT.CMD, bytes => invokeRequired[PK_CLIENT_RESULT.CMD] = InvokeRequired, false);
             }
 
             public TableForm(int port) : this()
@@ -75,6 +82,31 @@ namespace Cytanor.Com.Tests
                 form.socket.Close();
             }
             server.Stop();
+        }
+
+        [Fact]
+        public void HandlersRunOnTheFormsThreadUnlessAddedWithoutInvoke()
+        {
+            TestSettings.Use();
+            using (var server = new Server())
+            {
+                server.listener.OnClientConnected += (s, e) =>
+                {
+                    foreach (var packet in new PacketNew[] { new PK_NOTIFY_KICKOUT(), new PK_CLIENT_RESULT() })
+                    {
+                        ((TcpClient)s).GetStream().Write(packet.ToBytes(), 0, (int)packet.size);
+                    }
+                };
+                using (var form = new TableForm(server.port))
+                {
+                    form.Show();
+                    form.BeginConnect();
+                    Assert.True(Windows.PumpUntil(() => form.invokeRequired.Count == 2), "a handler never ran");
+                    Assert.False(form.invokeRequired[PK_NOTIFY_KICKOUT.CMD]);
+                    Assert.True(form.invokeRequired[PK_CLIENT_RESULT.CMD]);
+                    form.socket.Close();
+                }
+            }
         }
 
         [Fact]

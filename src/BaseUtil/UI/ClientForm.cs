@@ -267,15 +267,23 @@ namespace Cytanor.Com.BaseUtil.UI
                 // A cmd registered with a null handler is dropped silently, unlike an unknown cmd,
                 // which is logged as an error.
                 if (m_packetHandlerMap[pk.cmd] == null) return;
+                PacketHandler handler = m_packetHandlerMap[pk.cmd];
                 // A throwing handler is logged so it cannot break the socket's receive callback.
-                try
+                Action call = () =>
                 {
-                    m_packetHandlerMap[pk.cmd](data);
-                }
-                catch (Exception e)
-                {
-                    Log.Exception(e);
-                }
+                    try
+                    {
+                        handler(data);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Exception(e);
+                    }
+                };
+                // A handler added with invoke runs on the form's thread, the others where the
+                // packet arrived.
+                if (m_packetInvokeMap[pk.cmd]) PostMessage(call);
+                else call();
             }
             else
             {
