@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -20,10 +21,10 @@ namespace Cytanor.Com.Tests
         public readonly PortListener listener;
         public readonly int port;
 
-        public Server(int idleCheckingPeriod = 20000)
+        public Server(int idleCheckingPeriod = 20000, int port = 0)
         {
-            port = FreePort();
-            listener = new PortListener(port,
+            this.port = port == 0 ? FreePort() : port;
+            listener = new PortListener(this.port,
                 (s, e) => connects.Add(e.address),
                 (s, e) => disconnects.Add(e.flag),
                 (s, e) => packets.Add(Tuple.Create((TcpClient)s, e.buffer)));
@@ -113,6 +114,50 @@ namespace Cytanor.Com.Tests
                 Assert.Equal("alice", read.name);
                 Assert.Equal(7u, read.ver);
                 Assert.False(server.packets.TryTake(out _, 200));
+            }
+        }
+
+        [Fact]
+        public void EveryWholePacketOfAReadIsReportedInOrder()
+        {
+            using (var server = new Server())
+            using (var client = server.Connect())
+            {
+                var names = new[] { "alice", "bob", "carol" };
+                var bytes = new byte[0];
+                foreach (var name in names)
+                {
+                    var login = new PK_CLIENT_LOGIN { name = name, sig = new byte[16], ver = 7 };
+                    var packet = login.ToBytes();
+                    Array.Resize(ref packet, (int)login.size);
+                    bytes = bytes.Concat(packet).ToArray();
+                }
+                int split = bytes.Length / 3 + 20;
+                var stream = client.GetStream();
+                stream.Write(bytes, 0, split);
+                Thread.Sleep(500);
+                stream.Write(bytes, split, bytes.Length - split);
+
+                foreach (var name in names)
+                {
+                    Assert.True(server.packets.TryTake(out var packet, 5000), "no packet for " + name);
+                    Assert.Equal(bytes.Length / 3, packet.Item2.Length);
+                    Assert.Equal(name, new PK_CLIENT_LOGIN(packet.Item2).name);
+                }
+                Assert.False(server.packets.TryTake(out _, 200));
+            }
+        }
+
+        [Fact]
+        public void DisposeFreesThePort()
+        {
+            var server = new Server();
+            server.Dispose();
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, server.port));
+
+            using (var again = new Server(port: server.port))
+            using (again.Connect())
+            {
             }
         }
     }

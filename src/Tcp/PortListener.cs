@@ -136,6 +136,7 @@ namespace Cytanor.Com.Tcp
             {
                 m_cts.Cancel();
             }
+            m_listener.Stop();
         }
 
         private async void StartListenForClientsAsync(CancellationToken cts)
@@ -156,6 +157,9 @@ namespace Cytanor.Com.Tcp
 
                 if (m_listener != null)
                     m_listener.Stop();
+            }
+            catch (ObjectDisposedException)
+            {
             }
             catch (Exception ex)
             {
@@ -214,14 +218,19 @@ namespace Cytanor.Com.Tcp
             Array.Resize(ref writeData, byteSize);
             clientBuffer.Write(writeData);
 
-            var writeBuffer = clientBuffer.buffer;
-            var convert = new PacketNew(writeBuffer);
-            if (convert.size <= clientBuffer.ms.Length)
+            // Every whole packet is handed on in order; the bytes after the last one wait for more.
+            while (clientBuffer.ms.Length >= PacketNew.headerSize)
             {
+                var writeBuffer = clientBuffer.ms.ToArray();
+                var convert = new PacketNew(writeBuffer);
+                if (convert.size > writeBuffer.Length) break;
                 Log.Print("packet size: {0}", convert.size);
+                // At least a header is taken, so a header whose size is 0 cannot stop the loop.
+                int used = Math.Max((int)convert.size, PacketNew.headerSize);
+                clientBuffer.Reset();
+                clientBuffer.bw.Write(writeBuffer, used, writeBuffer.Length - used);
                 Array.Resize(ref writeBuffer, (int)convert.size);
                 OnClientSendData(socket, new SendEventArgs(writeBuffer));
-                clientBuffer.Reset();
             }
         }
 
