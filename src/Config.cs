@@ -139,11 +139,10 @@ namespace Cytanor.Com
         /// </summary>
         public static void Set<T>(string key, T value)
         {
-            var query = System.Configuration.ConfigurationManager.AppSettings[key];
-            // An empty existing value takes the Add branch rather than the update branch.
-            if (query != null && query != "")
+            var query = m_config.AppSettings.Settings[key];
+            if (query != null)
             {
-                m_config.AppSettings.Settings[key].Value = value.ToString();
+                query.Value = value.ToString();
             }
             else
             {

@@ -86,7 +86,7 @@ namespace Cytanor.Com
         public byte[] ToBytes()
         {
             MemoryStream ms = new MemoryStream();
-            m_bw = new BinaryWriter(ms);
+            m_bw = new BinaryWriter(ms, Encoding.ASCII);
             this.mode = Mode.Write;
             m_bw.BaseStream.Position = 0;
             this.IOHeader();
@@ -95,7 +95,7 @@ namespace Cytanor.Com
             m_bw.BaseStream.Position = 4;
             this.Write(len);
             this.size = len;
-            return ms.GetBuffer();
+            return ms.ToArray();
         }
 
         public void FromBytes(byte[] bytes)
@@ -470,7 +470,7 @@ namespace Cytanor.Com
 
         public void Write(String str, Int32 byteSize)
         {
-            Byte[] bytes = Encoding.ASCII.GetBytes(str);
+            Byte[] bytes = Encoding.ASCII.GetBytes(str ?? "");
             Array.Resize<Byte>(ref bytes, byteSize);
             m_bw.Write(bytes);
         }
@@ -509,7 +509,7 @@ namespace Cytanor.Com
                 case Mode.Read: { UInt32 size1 = 0; this.Read(ref size1); this.Read(ref value, (Int32)size1, en); break; }
                 case Mode.Write:
                     {
-                        Byte[] valueData = en.GetBytes(value);
+                        Byte[] valueData = en.GetBytes(value ?? "");
                         UInt32 size2 = (uint)valueData.Length; this.Write(size2); this.Write(valueData, (Int32)size2);
                         break;
                     }

@@ -33,9 +33,13 @@ namespace Cytanor.Com
             return HierarchyOf(obj.GetType());
         }
 
-        public static string SerializePropertiesAsString(object obj, int indent = 0, BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly)
+        public static string SerializePropertiesAsString(object obj, int indent = 0, BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly, List<object> parents = null)
         {
             string ret = "";
+            // An object that is being dumped further up (a back-reference) is not dumped again.
+            if (parents != null && parents.Any(parent => ReferenceEquals(parent, obj)))
+                return ret;
+            parents = new List<object>(parents ?? new List<object>()) { obj };
             string szIndent = new string('\t', indent);
             List<Type> types = new List<Type>(SerDes.HierarchyOf(obj.GetType()));
             types.Reverse();
@@ -46,21 +50,24 @@ namespace Cytanor.Com
                 var schemes = type.GetProperties(flags);
                 foreach (var scheme in schemes)
                 {
+                    // An indexer has no value without its arguments.
+                    if (scheme.GetIndexParameters().Length > 0)
+                        continue;
                     object schemeObject = scheme.GetValue(obj, null);
-                    if (scheme.PropertyType.IsArray || scheme.PropertyType.IsGenericType)
+                    if ((scheme.PropertyType.IsArray || scheme.PropertyType.IsGenericType) && schemeObject is IEnumerable)
                     {
                         ret += string.Format("{0}[{1}]: \n", szIndent, scheme.Name);
                         var array = schemeObject as IEnumerable;
                         foreach (var o in array)
                         {
                             if (o != null)
-                                ret += SerDes.SerializePropertiesAsString(o, indent + 1, flags);
+                                ret += SerDes.SerializePropertiesAsString(o, indent + 1, flags, parents);
                         }
                     }
-                    else if (scheme.PropertyType.Assembly == type.Assembly && scheme.PropertyType.IsEnum == false)
+                    else if (scheme.PropertyType.Assembly == type.Assembly && scheme.PropertyType.IsEnum == false && schemeObject != null)
                     {
                         ret += string.Format("{0}[{1}]: \n", szIndent, scheme.Name);
-                        ret += SerDes.SerializePropertiesAsString(schemeObject, indent + 1, flags);
+                        ret += SerDes.SerializePropertiesAsString(schemeObject, indent + 1, flags, parents);
                     }
                     else
                     {
@@ -71,9 +78,13 @@ namespace Cytanor.Com
             return ret;
         }
 
-        public static string SerializeFieldsAsString(object obj, int indent = 0, BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly)
+        public static string SerializeFieldsAsString(object obj, int indent = 0, BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly, List<object> parents = null)
         {
             string ret = "";
+            // An object that is being dumped further up (a back-reference) is not dumped again.
+            if (parents != null && parents.Any(parent => ReferenceEquals(parent, obj)))
+                return ret;
+            parents = new List<object>(parents ?? new List<object>()) { obj };
             string szIndent = new string('\t', indent);
             List<Type> types = new List<Type>(SerDes.HierarchyOf(obj.GetType()));
             types.Reverse();
@@ -85,20 +96,20 @@ namespace Cytanor.Com
                 foreach (var scheme in schemes)
                 {
                     object schemeObject = scheme.GetValue(obj);
-                    if (scheme.FieldType.IsArray || scheme.FieldType.IsGenericType)
+                    if ((scheme.FieldType.IsArray || scheme.FieldType.IsGenericType) && schemeObject is IEnumerable)
                     {
                         ret += string.Format("{0}[{1}]: \n", szIndent, scheme.Name);
                         var array = schemeObject as IEnumerable;
                         foreach (var o in array)
                         {
                             if (o != null)
-                                ret += SerDes.SerializeFieldsAsString(o, indent + 1, flags);
+                                ret += SerDes.SerializeFieldsAsString(o, indent + 1, flags, parents);
                         }
                     }
-                    else if (scheme.FieldType.Assembly == type.Assembly && scheme.FieldType.IsEnum == false)
+                    else if (scheme.FieldType.Assembly == type.Assembly && scheme.FieldType.IsEnum == false && schemeObject != null)
                     {
                         ret += string.Format("{0}[{1}]: \n", szIndent, scheme.Name);
-                        ret += SerDes.SerializeFieldsAsString(schemeObject, indent + 1, flags);
+                        ret += SerDes.SerializeFieldsAsString(schemeObject, indent + 1, flags, parents);
                     }
                     else
                     {

@@ -27,13 +27,12 @@ namespace Cytanor.Com.Tests
             using (var ts = new TS_OBJ<List<int>>(new List<int> { 1, 2, 3 }))
             {
                 var seen = new List<int>();
-                var enumerator = new TSEnumerator(ts.obj, ref ts.rw_lock);
-                while (enumerator.MoveNext())
-                {
-                    seen.Add((int)((IEnumerator)enumerator).Current);
-                    Assert.False(WriterGetsIn(ts.rw_lock), "a writer got in during enumeration");
-                }
-                enumerator.Dispose();
+                using (var enumerator = new TSEnumerator(ts.obj, ref ts.rw_lock))
+                    while (enumerator.MoveNext())
+                    {
+                        seen.Add((int)((IEnumerator)enumerator).Current);
+                        Assert.False(WriterGetsIn(ts.rw_lock), "a writer got in during enumeration");
+                    }
                 Assert.Equal(ts.obj, seen);
 
                 Assert.True(WriterGetsIn(ts.rw_lock));

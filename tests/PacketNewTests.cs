@@ -75,6 +75,7 @@ namespace Cytanor.Com.Tests
             pk.token.val[0] = 11; pk.token.val[1] = -12;
             var data = pk.ToBytes();
 
+            Assert.Equal((int)pk.size, data.Length);
             Assert.Equal(new byte[] { 0, 3, 0, 1, 0, 0, 0, (byte)pk.size, 0, 0, 0, 9, 0xff, 0xfe }, data.Take(14));
             Assert.Equal("[cmd:0x030001][size:" + pk.size + "][seq:9]", pk.GetHeaderInfo());
 
@@ -91,6 +92,10 @@ namespace Cytanor.Com.Tests
             Assert.Equal("dealer", read.dealer.player);
             Assert.Equal(new[] { "ann", "bob" }, read.seats.ConvertAll(x => x.player));
             Assert.Equal(new[] { 3, 4 }, Array.ConvertAll(read.pair, x => x.no));
+
+            pk.prefixed = pk.utf8Prefixed = null;
+            read = new TablePacket(pk.ToBytes());
+            Assert.Equal(("", "", "di"), (read.prefixed, read.utf8Prefixed, read.pair[1].player));
         }
 
         class Stamp : PacketNew

@@ -42,5 +42,27 @@ namespace Cytanor.Com.Tests
 
             Assert.Equal(new[] { typeof(Player), typeof(object) }, SerDes.HierarchyOf(typeof(Player)));
         }
+
+        public class Node
+        {
+            public int? rank { get; set; }
+            public Node parent { get; set; }
+            public List<Node> children { get; set; }
+            public List<string> tags { get; set; }
+            public Node link;
+        }
+
+        [Fact]
+        public void DumpsNullsNullablesIndexersAndBackReferences()
+        {
+            var root = new Node { rank = 1, tags = new List<string> { "ab" } };
+            root.children = new List<Node> { new Node { parent = root } };
+            Assert.Equal(
+                "[rank]: 1 \n[parent]:  \n[children]: \n\t[rank]:  \n\t[parent]: \n\t[children]:  \n\t[tags]:  \n[tags]: \n\t[Length]: \n\t\t 2 \n",
+                root.AsString());
+
+            root.link = new Node { link = root };
+            Assert.Equal("[link]: \n\t[link]: \n", root.AsString(SerDes.AttributeType.Fields));
+        }
     }
 }

@@ -98,7 +98,7 @@ namespace Cytanor.Com.Concurrent
     /// of the enumeration. It can be used within a C# foreach block to provide
     /// thread safety.
     /// </summary>
-    public class TSEnumerator : IEnumerator
+    public class TSEnumerator : IEnumerator, IDisposable
     {
         public void Dispose()
         {
