@@ -46,7 +46,19 @@ namespace Cytanor.Com.Tests
 
                     pb.Size = new Size(80, 50);
                     Assert.Equal(new Size(80, 50), pb.Image.Size);
+                    pb.Size = new Size(0, 50);
+                    Assert.Equal(new Size(80, 50), pb.Image.Size);
                 }
+            }
+        }
+
+        class MergeGrid : AutoMergeGridView
+        {
+            public object Format(int column, int row, string value)
+            {
+                var e = new DataGridViewCellFormattingEventArgs(column, row, value, typeof(string), new DataGridViewCellStyle());
+                OnCellFormatting(e);
+                return e.Value;
             }
         }
 
@@ -55,7 +67,7 @@ namespace Cytanor.Com.Tests
         {
             using (var form = new Form())
             {
-                var grid = new AutoMergeGridView { AllowUserToAddRows = false };
+                var grid = new MergeGrid { AllowUserToAddRows = false };
                 form.Controls.Add(grid);
                 grid.Columns.Add("shoe", "shoe");
                 grid.Columns.Add("hand", "hand");
@@ -70,6 +82,8 @@ namespace Cytanor.Com.Tests
                 grid.AutoMergeCell = true;
                 Assert.Equal(new object[] { "1", "", "", "2" }, new[] { 0, 1, 2, 3 }.Select(i => grid.Rows[i].Cells[0].FormattedValue));
                 Assert.Equal(new object[] { "a", "b", "", "" }, new[] { 0, 1, 2, 3 }.Select(i => grid.Rows[i].Cells[1].FormattedValue));
+                // Header cells, as the grid formats them.
+                Assert.Equal(new object[] { "shoe", "2" }, new[] { grid.Format(0, -1, "shoe"), grid.Format(-1, 3, "2") });
             }
         }
 
@@ -77,7 +91,7 @@ namespace Cytanor.Com.Tests
         {
             public void Send(int msg, int x, int y)
             {
-                var m = Message.Create(Handle, msg, IntPtr.Zero, (IntPtr)((y << 16) | x));
+                var m = Message.Create(Handle, msg, IntPtr.Zero, (IntPtr)((y << 16) | (x & 0xffff)));
                 WndProc(ref m);
             }
         }
@@ -98,13 +112,13 @@ namespace Cytanor.Com.Tests
                 chart.Send(0x200, 5, 5);
                 chart.Send(0x201, 10, 20);
                 chart.Send(0x200, 10, 20);
-                chart.Send(0x200, 15, 25);
-                chart.Send(0x202, 15, 25);
+                chart.Send(0x200, -15, 25);
+                chart.Send(0x202, -15, 25);
                 chart.Send(0x207, 1, 2);
                 chart.Send(0x200, 3, 4);
                 chart.Send(0x208, 3, 4);
 
-                Assert.Equal(new[] { "start Left 10,20", "drag Left 15,25", "end Left 15,25", "start Middle 1,2", "drag Middle 3,4", "end Middle 3,4" }, events);
+                Assert.Equal(new[] { "start Left 10,20", "drag Left -15,25", "end Left -15,25", "start Middle 1,2", "drag Middle 3,4", "end Middle 3,4" }, events);
             }
         }
 

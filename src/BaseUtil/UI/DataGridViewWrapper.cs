@@ -256,6 +256,8 @@ namespace Cytanor.Com.BaseUtil.UI
 				{
 					foreach (DataGridViewRow dgvr in gv.SelectedRows)
 					{
+						// The new-row line has no table row behind it.
+						if (dgvr.IsNewRow) continue;
 						var values = ((DataRowView)dgvr.DataBoundItem).Row.ItemArray;
 						retList.Add(values);
 					}
@@ -267,6 +269,7 @@ namespace Cytanor.Com.BaseUtil.UI
 					var rowIndexList = new HashSet<int>();
 					foreach (DataGridViewCell dgvc in gv.SelectedCells)
 					{
+						if (dgvc.OwningRow.IsNewRow) continue;
 						rowIndexList.Add(dgvc.RowIndex);
 					}
 					foreach (var rowIndex in rowIndexList)
@@ -624,13 +627,14 @@ namespace Cytanor.Com.BaseUtil.UI
 				// become row 9.
 				int index = gv.FirstDisplayedScrollingRowIndex - 1;
 				// False here also means the row was removed but the view was not shifted. A caught
-				// error is logged and still returns true.
+				// error is logged and returns false.
 				if (index < 0 || index >= gv.RowCount) return false;
 				gv.FirstDisplayedScrollingRowIndex = index;
 			}
 			catch (Exception e)
 			{
 				Log.Exception(e);
+				return false;
 			}
 			return true;
 		}

@@ -23,8 +23,9 @@ namespace Cytanor.Com.BaseUtil.UI.CustomControl
             DataGridViewCellFormattingEventArgs args)
         {
             base.OnCellFormatting(args);
-            // Row 0 has no row above it to compare with, so it always shows its value.
-            if (args.RowIndex == 0 || !this.AutoMergeCell)
+            // Row 0 has no row above it to compare with, so it always shows its value; header cells
+            // carry negative indexes and are left alone.
+            if (args.RowIndex < 1 || args.ColumnIndex < 0 || !this.AutoMergeCell)
             {
                 return;
             }

@@ -24,9 +24,9 @@ namespace Cytanor.Com.BaseUtil.UI.CustomControl
             m_currentButton = button;
             m_isDrag = true;
 
-            // LParam packs the client x in the low 16 bits and y in the high 16 bits; 0x00320064
-            // gives x = 100 and y = 50.
-            pX = value & 0xffff;
+            // LParam packs the client x in the low 16 bits and y in the high 16 bits, each signed;
+            // 0x00320064 gives x = 100 and y = 50.
+            pX = (short)(value & 0xffff);
             pY = value >> 16;
 
             if (MouseStartDrag != null)
@@ -37,7 +37,7 @@ namespace Cytanor.Com.BaseUtil.UI.CustomControl
 
         private void StopDrap(int value, MouseButtons button)
         {
-            int x = value & 0xffff;
+            int x = (short)(value & 0xffff);
             int y = value >> 16;
             
             m_isDrag = false;
@@ -54,7 +54,7 @@ namespace Cytanor.Com.BaseUtil.UI.CustomControl
         /// </summary>
         private void DragMove(int value, MouseButtons button)
         {
-            int x = value & 0xffff;
+            int x = (short)(value & 0xffff);
             int y = value >> 16;
 
             if (MouseDrag != null)
