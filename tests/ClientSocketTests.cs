@@ -15,24 +15,25 @@ namespace Cytanor.Com.Tests
     /// </summary>
     public sealed class Link : IDisposable
     {
-        public readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        public readonly TcpListener listener;
         public readonly ClientSocket socket;
         public readonly BlockingCollection<byte[]> packets = new BlockingCollection<byte[]>();
         public readonly ManualResetEventSlim failed = new ManualResetEventSlim();
         public TcpClient peer;
 
-        public Link(int bufferSize = 0x20000)
+        public Link(int bufferSize = 0x20000, IPAddress address = null)
         {
             TestSettings.Use();
+            listener = new TcpListener(address ?? IPAddress.Loopback, 0);
             listener.Start();
-            socket = new ClientSocket(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port), bufferSize, 1000);
+            socket = new ClientSocket((IPEndPoint)listener.LocalEndpoint, bufferSize, 1000);
             var connected = new ManualResetEventSlim();
             socket.onConnect = () => connected.Set();
             socket.onDoPacket = bytes => packets.Add(bytes);
             socket.onFailConnect = () => failed.Set();
             socket.BeginConnect();
-            peer = listener.AcceptTcpClient();
             Assert.True(connected.Wait(5000), "no connect");
+            peer = listener.AcceptTcpClient();
         }
 
         public void Write(byte[] bytes, int offset, int count)
@@ -75,6 +76,15 @@ namespace Cytanor.Com.Tests
                 link.peer.Close();
                 Assert.True(link.failed.Wait(5000), "the dropped link was not reported");
                 Assert.Equal(ClientSocket.ErrorFlag.serverClosed, link.socket.flag);
+            }
+        }
+
+        [Fact]
+        public void ConnectsToAnIPv6Endpoint()
+        {
+            using (var link = new Link(address: IPAddress.IPv6Loopback))
+            {
+                Assert.True(link.socket.connected);
             }
         }
 

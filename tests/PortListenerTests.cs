@@ -149,6 +149,24 @@ namespace Cytanor.Com.Tests
         }
 
         [Fact]
+        public void StopEndsTheClientsAndAListenerOnABusyPortIsNotRunning()
+        {
+            using (var server = new Server())
+            using (var client = server.Connect())
+            using (var busy = new PortListener(server.port, null, null, null))
+            {
+                busy.Start();
+                Assert.False(busy.isRunning);
+
+                server.listener.Stop();
+                var keepAlive = new PK_KEEPALIVE().ToBytes();
+                client.GetStream().Write(keepAlive, 0, keepAlive.Length);
+                Assert.True(server.disconnects.TryTake(out var flag, 5000), "the client outlived Stop");
+                Assert.Equal(C.CLIENT_DISCONNECT_FLAG.serverClosed, flag);
+            }
+        }
+
+        [Fact]
         public void DisposeFreesThePort()
         {
             var server = new Server();

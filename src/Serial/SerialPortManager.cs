@@ -61,8 +61,7 @@ namespace Cytanor.Com.Serial {
 			sp.Read(buffer, 0, bytes);
 			
 			// Each event carries exactly the bytes counted on entry. Anything that arrives after
-			// that count is discarded here.
-			sp.DiscardInBuffer();
+			// that count stays buffered for the next event.
 
 			if (NewSerialDataRecieved != null)
 			{

@@ -193,7 +193,7 @@ namespace Cytanor.Com.Tcp {
 	            this.ResetBuffer();
 
 	            this.m_flag = ErrorFlag.noError;
-	            this.m_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+	            this.m_socket = new Socket(this.hostEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 										
 				// Started before BeginConnect so a connect that never completes is reported by
 				// OnTimeOut.

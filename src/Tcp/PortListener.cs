@@ -127,6 +127,8 @@ namespace Cytanor.Com.Tcp
             }
             catch (Exception ex)
             {
+                // A listener that could not start is not running.
+                m_cts.Cancel();
                 Log.Exception(ex);
             }
         }
@@ -146,13 +148,13 @@ namespace Cytanor.Com.Tcp
                 while (cts.IsCancellationRequested == false)
                 {
                     TcpClient socket = await m_listener.AcceptTcpClientAsync().ConfigureAwait(false);
-                    using (var cts_client = CancellationTokenSource.CreateLinkedTokenSource(cts))
-                    {
-                        StartHandleClientCommAsync(socket, cts_client.Token);
-                        IPAddress addr = AddressConverter.GetIPAddress(socket);
-                        if (OnClientConnected != null)
-                            OnClientConnected(socket, new ConnectEventArgs(addr));
-                    }
+                    // The client's source lives as long as its reads, so that Stop cancels them;
+                    // the client's handler disposes it.
+                    var cts_client = CancellationTokenSource.CreateLinkedTokenSource(cts);
+                    StartHandleClientCommAsync(socket, cts_client);
+                    IPAddress addr = AddressConverter.GetIPAddress(socket);
+                    if (OnClientConnected != null)
+                        OnClientConnected(socket, new ConnectEventArgs(addr));
                 }
 
                 if (m_listener != null)
@@ -166,8 +168,9 @@ namespace Cytanor.Com.Tcp
                 Log.Exception(ex);
             }
         }
-        private async void StartHandleClientCommAsync(TcpClient socket, CancellationToken cts)
+        private async void StartHandleClientCommAsync(TcpClient socket, CancellationTokenSource cts_client)
         {
+            var cts = cts_client.Token;
             var stream = socket.GetStream();
             var buffer = new Byte[bufferSize];
             var timer = new MxTimer(OnIdleForTooLong, idleCheckingPeriod, idleCheckingPeriod);
@@ -198,6 +201,12 @@ namespace Cytanor.Com.Tcp
             catch (Exception ex)
             {
                 Log.Exception(ex);
+            }
+            finally
+            {
+                // The idle check ends with the client's reads.
+                timer.Dispose();
+                cts_client.Dispose();
             }
         }
 
