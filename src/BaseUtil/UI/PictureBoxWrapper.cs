@@ -65,17 +65,7 @@ namespace Cytanor.Com.BaseUtil.UI
 
         public virtual void OnSizeChanged(object sender, EventArgs e)
         {
-            // A minimized form or a control without area keeps the image it shows.
-            if (this.width == 0 || this.height == 0) return;
-            lock (m_lock)
-            {
-                // The control gets a scaled copy, never the buffer itself, which Redraw may
-                // replace. The copy it showed before is disposed.
-                Image matchImage = m_pb.Image;
-                m_pb.Image = new Bitmap(m_pbImageBuffer, this.width, this.height);
-                if (matchImage != null)
-                    matchImage.Dispose();
-            }
+            Flush();
         }
 
         public Task Update()
@@ -116,11 +106,13 @@ namespace Cytanor.Com.BaseUtil.UI
                 return;
             }
 
+            // A minimized form or a control without area keeps the image it shows.
             if (width == 0 || height == 0) return;
             lock (m_lock)
             {
-                // The previous displayed copy is disposed only after the control holds the new
-                // one.
+                // The control gets a scaled copy, never the buffer itself, which Redraw may
+                // replace. The previous displayed copy is disposed only after the control holds
+                // the new one.
                 Image matchImage = m_pb.Image;
                 m_pb.Image = new Bitmap(m_pbImageBuffer, width, height);
                 if (matchImage != null)
