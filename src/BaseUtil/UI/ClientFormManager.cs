@@ -29,11 +29,11 @@ namespace Cytanor.Com.BaseUtil.UI
                 // Detach from the old form so its later close cannot trigger a second switch.
                 if (m_loginForm != null)
                 {
-                    m_loginForm.FormClosed -= LoginFromClosed;
+                    m_loginForm.FormClosed -= LoginFormClosed;
                 }
 
                 m_loginForm = value;
-                m_loginForm.FormClosed += LoginFromClosed;
+                m_loginForm.FormClosed += LoginFormClosed;
 
             }
         }
@@ -87,7 +87,7 @@ namespace Cytanor.Com.BaseUtil.UI
 
         /// <summary>
         /// Runs on the login form's UI thread; the state is set before Close because
-        /// LoginFromClosed reads it to decide between opening the main form and exiting.
+        /// LoginFormClosed reads it to decide between opening the main form and exiting.
         /// </summary>
         public static void ToMainForm(object in_stateObject)
         {
@@ -133,7 +133,7 @@ namespace Cytanor.Com.BaseUtil.UI
         /// Any close not caused by ToMainForm, such as the user closing the window, ends the
         /// application.
         /// </summary>
-        private static void LoginFromClosed(object sender, FormClosedEventArgs e)
+        private static void LoginFormClosed(object sender, FormClosedEventArgs e)
         {
             if (state == ClientFormManagerState.Logined)
             {
@@ -159,7 +159,7 @@ namespace Cytanor.Com.BaseUtil.UI
             }
         }
 
-        private static void DebugFromClosed(object sender, FormClosedEventArgs e)
+        private static void DebugFormClosed(object sender, FormClosedEventArgs e)
         {
             // 保证debugForm只能通过Application.Exit()退出
             if (state == ClientFormManagerState.Init)

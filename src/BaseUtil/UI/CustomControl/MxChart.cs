@@ -35,7 +35,7 @@ namespace Cytanor.Com.BaseUtil.UI.CustomControl
             }
         }
 
-        private void StopDrap(int value, MouseButtons button)
+        private void StopDrag(int value, MouseButtons button)
         {
             int x = (short)(value & 0xffff);
             int y = value >> 16;
@@ -84,10 +84,10 @@ namespace Cytanor.Com.BaseUtil.UI.CustomControl
                     this.StartDrag(m.LParam.ToInt32(), MouseButtons.Middle);
                     break;
                 case 0x202://LMB Up
-                    this.StopDrap(m.LParam.ToInt32(), MouseButtons.Left);
+                    this.StopDrag(m.LParam.ToInt32(), MouseButtons.Left);
                     break;
                 case 0x208://MMB Up
-                    this.StopDrap(m.LParam.ToInt32(), MouseButtons.Middle);
+                    this.StopDrag(m.LParam.ToInt32(), MouseButtons.Middle);
                     break;
                 case 0x200://Mouse Move
                     // Move messages carry no button in this switch, so the one saved at the last
