@@ -210,12 +210,12 @@ namespace Cytanor.Com
         public static DateTime Int64ToDateTime(long value)
         {
             DateTime time = new DateTime(1970, 1, 1);
-            return time.AddSeconds((double)value);
+            return time.AddSeconds(value);
         }
 
         public static long DateTimeToInt64(DateTime dateTime)
         {
-            TimeSpan span = (TimeSpan)(dateTime - new DateTime(0x7b2, 1, 1));
+            TimeSpan span = dateTime - new DateTime(1970, 1, 1);
             return (long)span.TotalSeconds;
         }
         #endregion
@@ -335,8 +335,7 @@ namespace Cytanor.Com
 
         public void Read(ref ushort out_value)
         {
-            Int32 tmp = (Int32) ntoh(m_br.ReadInt16());
-            out_value = (ushort)tmp;
+            out_value = (ushort)ntoh(m_br.ReadInt16());
         }
 
         public void Write(ushort value)
@@ -424,7 +423,6 @@ namespace Cytanor.Com
 
         public void Read(ref char[] out_chars, Int32 size)
         {
-            out_chars = new char[size];
             out_chars = m_br.ReadChars(size);
         }
 
@@ -506,11 +504,11 @@ namespace Cytanor.Com
         {
             switch (this.mode)
             {
-                case Mode.Read: { UInt32 size1 = 0; this.Read(ref size1); this.Read(ref value, (Int32)size1, en); break; }
+                case Mode.Read: { UInt32 size = 0; this.Read(ref size); this.Read(ref value, (Int32)size, en); break; }
                 case Mode.Write:
                     {
                         Byte[] valueData = en.GetBytes(value ?? "");
-                        UInt32 size2 = (uint)valueData.Length; this.Write(size2); this.Write(valueData, (Int32)size2);
+                        UInt32 size = (uint)valueData.Length; this.Write(size); this.Write(valueData, (Int32)size);
                         break;
                     }
                 default: break;
@@ -519,7 +517,6 @@ namespace Cytanor.Com
 
         public void Read(ref Byte[] out_values, Int32 size)
         {
-            out_values = new Byte[size];
             out_values = m_br.ReadBytes(size);
         }
 
@@ -620,7 +617,7 @@ namespace Cytanor.Com
 
         public void Read(ref ulong out_value)
         {
-            out_value = (ulong)ntoh((ulong)m_br.ReadInt64());
+            out_value = ntoh((ulong)m_br.ReadInt64());
         }
 
         public void Write(ulong value)
@@ -640,8 +637,7 @@ namespace Cytanor.Com
 
         public void Read(ref Int64 out_value)
         {
-            Int64 value = m_br.ReadInt64();
-            out_value = ntoh(value);
+            out_value = ntoh(m_br.ReadInt64());
         }
 
         public void Write(Int64 value)
