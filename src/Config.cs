@@ -160,7 +160,6 @@ namespace Cytanor.Com
 
         public static void ReadAppSetting<T>(string key, ref T value)
         {
-            var query = System.Configuration.ConfigurationManager.AppSettings[key];
             value = Get<T>(key);
         }
 

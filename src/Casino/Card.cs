@@ -114,19 +114,19 @@ namespace Cytanor.Com.Casino
             m_suitCode.Add(Suit.None, "");
 
             m_valCode = new Dictionary<byte, string>();
-            m_valCode.Add((byte)0x01, "A");
-            m_valCode.Add((byte)0x02, "2");
-            m_valCode.Add((byte)0x03, "3");
-            m_valCode.Add((byte)0x04, "4");
-            m_valCode.Add((byte)0x05, "5");
-            m_valCode.Add((byte)0x06, "6");
-            m_valCode.Add((byte)0x07, "7");
-            m_valCode.Add((byte)0x08, "8");
-            m_valCode.Add((byte)0x09, "9");
-            m_valCode.Add((byte)0x0a, "10");
-            m_valCode.Add((byte)0x0b, "J");
-            m_valCode.Add((byte)0x0c, "Q");
-            m_valCode.Add((byte)0x0d, "K");
+            m_valCode.Add(0x01, "A");
+            m_valCode.Add(0x02, "2");
+            m_valCode.Add(0x03, "3");
+            m_valCode.Add(0x04, "4");
+            m_valCode.Add(0x05, "5");
+            m_valCode.Add(0x06, "6");
+            m_valCode.Add(0x07, "7");
+            m_valCode.Add(0x08, "8");
+            m_valCode.Add(0x09, "9");
+            m_valCode.Add(0x0a, "10");
+            m_valCode.Add(0x0b, "J");
+            m_valCode.Add(0x0c, "Q");
+            m_valCode.Add(0x0d, "K");
 
             m_cardMap = new Dictionary<string, Card>();
 

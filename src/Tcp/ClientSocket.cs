@@ -22,15 +22,15 @@ namespace Cytanor.Com.Tcp {
 	    public static readonly int socketConnectionTimeout = 0;
 		static ClientSocket()
 		{
-			ClientSocket.socketBufferSize = Config.Get<int>("socketBufferSize", 0x20000);
+			ClientSocket.socketBufferSize = Config.Get<int>("socketBufferSize", 131072);
 			// A throw here fails type initialization, so every later use of ClientSocket fails. A
 			// value of exactly 1024 is accepted.
 			if (socketBufferSize < 1024)
 			{
 				throw new Exception("socketBufferSize must be larger than 1024. 131072 is recommented.");
 			}
-			// The default is 3000, in whatever unit MxTimer uses.
-			ClientSocket.socketConnectionTimeout = Config.Get<int>("socketConnectionTimeout", 0xbb8);
+			// The default is 3000 milliseconds, MxTimer's unit.
+			ClientSocket.socketConnectionTimeout = Config.Get<int>("socketConnectionTimeout", 3000);
 		}
 
 		public ClientSocket(string host) {

@@ -122,7 +122,7 @@ namespace Cytanor.Com.Tcp
                 m_listener.Start();
                 StartListenForClientsAsync(m_cts.Token);
             }
-            catch (OperationCanceledException ex)
+            catch (OperationCanceledException)
             {
             }
             catch (Exception ex)
@@ -190,11 +190,11 @@ namespace Cytanor.Com.Tcp
 
                 DisconnectClient(socket, C.CLIENT_DISCONNECT_FLAG.serverClosed);
             }
-            catch (IOException ex)
+            catch (IOException)
             {
                 DisconnectClient(socket, C.CLIENT_DISCONNECT_FLAG.logOut);
             }
-            catch (ObjectDisposedException ex)
+            catch (ObjectDisposedException)
             {
 
             }
